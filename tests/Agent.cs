@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -11,7 +13,8 @@ using Xunit;
 namespace TorneVik.NativeAgent.Tests
 {
     /// <summary>
-    /// A new temporary install folder, with Program's private Main called on it through reflection.
+    /// A new temporary install folder, with Program's private Main called on it through reflection
+    /// and WINDIR pointed at the Windows PowerShell stand-in.
     /// </summary>
     internal sealed class Agent
     {
@@ -19,8 +22,34 @@ namespace TorneVik.NativeAgent.Tests
             .GetType("TorneVik.NativeAgent.Program")
             .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
 
+        internal static readonly string Stubs =
+            Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
+
+        static Agent()
+        {
+            Environment.SetEnvironmentVariable("WINDIR", Path.Combine(Stubs, "windows"));
+        }
+
         internal readonly string Directory =
             Path.Combine(Path.GetTempPath(), "tornevik-test-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>Copies a stand-in script from stubs/ into the install folder.</summary>
+        internal Agent With(string script)
+        {
+            string target = Path.Combine(Directory, script);
+            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(Path.Combine(Stubs, script), target);
+            return this;
+        }
+
+        /// <summary>Writes a file under the install folder.</summary>
+        internal Agent Write(string path, string text)
+        {
+            string target = Path.Combine(Directory, path);
+            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.WriteAllText(target, text);
+            return this;
+        }
 
         internal int Run(params string[] args)
         {
@@ -37,6 +66,23 @@ namespace TorneVik.NativeAgent.Tests
         internal string Log()
         {
             return File.ReadAllText(Path.Combine(Directory, "logs", "agent.log"));
+        }
+
+        internal int Count(string logEvent)
+        {
+            string path = Path.Combine(Directory, "logs", "agent.log");
+            return File.Exists(path) ? Regex.Matches(Log(), "\"event\":\"" + logEvent + "\"").Count : 0;
+        }
+
+        /// <summary>Waits until the log holds the given number of entries for an event.</summary>
+        internal void WaitFor(string logEvent, int count)
+        {
+            DateTime deadline = DateTime.UtcNow.AddMinutes(1);
+            while (Count(logEvent) < count)
+            {
+                Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + logEvent);
+                Thread.Sleep(50);
+            }
         }
     }
 }

@@ -1,0 +1,72 @@
+using System;
+using System.Threading;
+using Xunit;
+
+namespace TorneVik.NativeAgent.Tests
+{
+    public class SyncTests
+    {
+        private const string Credential = "data/sync-credentials.local.json";
+
+        [Fact]
+        public void OnceSyncsThroughTheRunnerAndStops()
+        {
+            var agent = new Agent().With("sync-agent/Run-RemotePush.ps1").Write(Credential, "{\"token\":\"t\"}");
+
+            Assert.Equal(0, agent.Run("--once"));
+            var status = agent.Status();
+            Assert.Equal("stopped", status["state"]);
+            Assert.Equal(0, status["lastExitCode"]);
+            Assert.Equal(new[] { 1, 1, 1 },
+                new[] { agent.Count("agent.started"), agent.Count("sync.completed"), agent.Count("agent.stopped") });
+        }
+
+        [Fact]
+        public void FailedSyncsKeepTheRunnersCodeAndCountUpAcrossRuns()
+        {
+            var agent = new Agent().With("sync-agent/Run-RemotePush.ps1").Write(Credential, "not json");
+
+            Assert.Equal(1, agent.Run("--once"));
+            Assert.Equal(1, agent.Run("--once"));
+            var status = agent.Status();
+            Assert.Equal("sync-exit", status["errorCategory"]);
+            Assert.Equal(2, status["consecutiveFailures"]);
+        }
+
+        [Fact]
+        public void MissingRunnerIsRuntimeMissing()
+        {
+            var agent = new Agent().Write(Credential, "{}");
+
+            Assert.Equal(4, agent.Run("--once"));
+            Assert.Equal("runtime-missing", agent.Status()["errorCategory"]);
+        }
+
+        [Fact]
+        public void LoopWaitsTheIntervalWakesAndStops()
+        {
+            var agent = new Agent().With("sync-agent/Run-RemotePush.ps1").Write(Credential, "{}")
+                .Write("tornevik.install.json", "{\"intervalMinutes\":30}");
+            int runExit = -1;
+            var thread = new Thread(() => runExit = agent.Run("--run"));
+            thread.Start();
+
+            agent.WaitFor("sync.completed", 1);
+            var status = agent.Status();
+            Assert.Equal("idle", status["state"]);
+            Assert.Equal(DateTime.Parse((string)status["lastSyncAt"]).AddMinutes(30),
+                DateTime.Parse((string)status["nextSyncAt"]));
+
+            Assert.Equal(0, agent.Run("--sync-now"));
+            agent.WaitFor("sync.completed", 2);
+            Assert.Equal(0, agent.Run("--run"));
+            agent.WaitFor("sync.completed", 3);
+
+            Assert.Equal(0, agent.Run("--stop"));
+            Assert.True(thread.Join(TimeSpan.FromMinutes(1)));
+            Assert.Equal(0, runExit);
+            Assert.Equal("stopped", agent.Status()["state"]);
+            Assert.Equal(3, agent.Run("--stop"));
+        }
+    }
+}
