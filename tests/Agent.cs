@@ -57,6 +57,19 @@ namespace TorneVik.NativeAgent.Tests
             return (int)MainMethod.Invoke(null, new object[] { all.ToArray() });
         }
 
+        /// <summary>Calls Main on a thread; the returned call waits for it and gives its exit code.</summary>
+        internal Func<int> Start(params string[] args)
+        {
+            int exit = -1;
+            var thread = new Thread(() => exit = Run(args));
+            thread.Start();
+            return () =>
+            {
+                Assert.True(thread.Join(TimeSpan.FromMinutes(1)), "agent did not return");
+                return exit;
+            };
+        }
+
         internal Dictionary<string, object> Status()
         {
             return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(

@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using Xunit;
 
 namespace TorneVik.NativeAgent.Tests
@@ -47,9 +46,7 @@ namespace TorneVik.NativeAgent.Tests
         {
             var agent = new Agent().With("sync-agent/Run-RemotePush.ps1").Write(Credential, "{}")
                 .Write("tornevik.install.json", "{\"intervalMinutes\":30}");
-            int runExit = -1;
-            var thread = new Thread(() => runExit = agent.Run("--run"));
-            thread.Start();
+            Func<int> run = agent.Start("--run");
 
             agent.WaitFor("sync.completed", 1);
             var status = agent.Status();
@@ -63,9 +60,10 @@ namespace TorneVik.NativeAgent.Tests
             agent.WaitFor("sync.completed", 3);
 
             Assert.Equal(0, agent.Run("--stop"));
-            Assert.True(thread.Join(TimeSpan.FromMinutes(1)));
-            Assert.Equal(0, runExit);
-            Assert.Equal("stopped", agent.Status()["state"]);
+            Assert.Equal(0, run());
+            status = agent.Status();
+            Assert.Equal("stopped", status["state"]);
+            Assert.Equal("updater-missing", status["updateState"]);
             Assert.Equal(3, agent.Run("--stop"));
         }
     }
