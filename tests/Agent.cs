@@ -22,7 +22,7 @@ namespace TorneVik.NativeAgent.Tests
             .GetType("TorneVik.NativeAgent.Program")
             .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
 
-        internal static readonly string Stubs =
+        private static readonly string Stubs =
             Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
 
         static Agent()
@@ -76,15 +76,11 @@ namespace TorneVik.NativeAgent.Tests
                 File.ReadAllText(Path.Combine(Directory, "data", "agent-status.json")));
         }
 
-        internal string Log()
-        {
-            return File.ReadAllText(Path.Combine(Directory, "logs", "agent.log"));
-        }
-
+        /// <summary>How many entries logs/agent.log holds for an event.</summary>
         internal int Count(string logEvent)
         {
             string path = Path.Combine(Directory, "logs", "agent.log");
-            return File.Exists(path) ? Regex.Matches(Log(), "\"event\":\"" + logEvent + "\"").Count : 0;
+            return File.Exists(path) ? Regex.Matches(File.ReadAllText(path), "\"event\":\"" + logEvent + "\"").Count : 0;
         }
 
         /// <summary>Waits until the log holds the given number of entries for an event.</summary>
