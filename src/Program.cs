@@ -340,6 +340,12 @@ namespace TorneVik.NativeAgent
             var existing = ReadJsonObject(statusPath);
             // A recent result is reused: 24 hours after a successful check, 1 hour after a failed
             // one.
+            // A check that timed out, did not start or left no fresh file is timed by
+            // lastUpdateCheckAt, as the file still holds the older result.
+            DateTime attempted;
+            if (_state.updateState.StartsWith("check-", StringComparison.Ordinal)
+                && DateTime.TryParse(_state.lastUpdateCheckAt, null, DateTimeStyles.RoundtripKind, out attempted)
+                && attempted.ToUniversalTime().AddHours(FailedUpdateRetryHours) > DateTime.UtcNow) return false;
             if (!IsUpdateCheckDue(existing))
             {
                 ApplyUpdateStatus(existing);
@@ -384,6 +390,7 @@ namespace TorneVik.NativeAgent
             if (!TryReadDateTime(status, "checkedAt", out statusTime) || statusTime < checkStarted.AddSeconds(-2))
             {
                 _state.updateState = "check-deferred";
+                _state.lastUpdateCheckAt = FormatUtc(DateTime.UtcNow);
                 _state.updatedAt = FormatUtc(DateTime.UtcNow);
                 WriteState();
                 WriteLog("update.check-completed", 0, "update-busy");
