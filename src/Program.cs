@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -257,7 +258,7 @@ namespace TorneVik.NativeAgent
             try
             {
                 object root = Json.DeserializeObject(File.ReadAllText(installPath, Encoding.UTF8));
-                var dict = root as System.Collections.Generic.Dictionary<string, object>;
+                var dict = root as Dictionary<string, object>;
                 if (dict == null || !dict.ContainsKey("intervalMinutes")) return DefaultIntervalMinutes;
                 int parsed = Convert.ToInt32(dict["intervalMinutes"]);
                 // Values outside 1..1440, or that fail to convert, fall back to 5 minutes.
@@ -438,7 +439,7 @@ namespace TorneVik.NativeAgent
             }
         }
 
-        private static bool IsUpdateCheckDue(System.Collections.Generic.Dictionary<string, object> status)
+        private static bool IsUpdateCheckDue(Dictionary<string, object> status)
         {
             if (status == null || !status.ContainsKey("checkedAt")) return true;
             DateTime checkedAt;
@@ -450,7 +451,7 @@ namespace TorneVik.NativeAgent
             return checkedAt.ToUniversalTime().AddHours(hours) <= DateTime.UtcNow;
         }
 
-        private static void ApplyUpdateStatus(System.Collections.Generic.Dictionary<string, object> status)
+        private static void ApplyUpdateStatus(Dictionary<string, object> status)
         {
             if (status == null) return;
             if (status.ContainsKey("checkedAt")) _state.lastUpdateCheckAt = Convert.ToString(status["checkedAt"]) ?? "";
@@ -464,13 +465,12 @@ namespace TorneVik.NativeAgent
             WriteState();
         }
 
-        private static System.Collections.Generic.Dictionary<string, object> ReadJsonObject(string path)
+        private static Dictionary<string, object> ReadJsonObject(string path)
         {
             if (!File.Exists(path)) return null;
             try
             {
-                return Json.DeserializeObject(File.ReadAllText(path, Encoding.UTF8)) as
-                    System.Collections.Generic.Dictionary<string, object>;
+                return Json.DeserializeObject(File.ReadAllText(path, Encoding.UTF8)) as Dictionary<string, object>;
             }
             catch
             {
@@ -491,14 +491,14 @@ namespace TorneVik.NativeAgent
             }
         }
 
-        private static bool ReadBoolean(System.Collections.Generic.Dictionary<string, object> values, string name)
+        private static bool ReadBoolean(Dictionary<string, object> values, string name)
         {
             if (values == null || !values.ContainsKey(name) || values[name] == null) return false;
             // Missing, null or unconvertible values read as false.
             try { return Convert.ToBoolean(values[name]); } catch { return false; }
         }
 
-        private static bool TryReadDateTime(System.Collections.Generic.Dictionary<string, object> values, string name, out DateTime result)
+        private static bool TryReadDateTime(Dictionary<string, object> values, string name, out DateTime result)
         {
             result = DateTime.MinValue;
             if (values == null || !values.ContainsKey(name) || values[name] == null) return false;
@@ -675,7 +675,7 @@ namespace TorneVik.NativeAgent
                     if (File.Exists(rotated)) File.Delete(rotated);
                     File.Move(_logPath, rotated);
                 }
-                var payload = new System.Collections.Generic.Dictionary<string, object>();
+                var payload = new Dictionary<string, object>();
                 payload["at"] = FormatUtc(DateTime.UtcNow);
                 payload["event"] = eventName;
                 payload["version"] = BuildInfo.Version;
