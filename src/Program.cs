@@ -151,7 +151,7 @@ namespace TorneVik.NativeAgent
                 updatedAt = FormatUtc(now),
                 lastSyncAt = previous != null && previous.lastSyncAt != null ? previous.lastSyncAt : "",
                 nextSyncAt = "",
-                lastExitCode = previous != null ? previous.lastExitCode : (int?)null,
+                lastExitCode = previous != null ? previous.lastExitCode : null,
                 consecutiveFailures = previous != null ? previous.consecutiveFailures : 0,
                 errorCategory = previous != null && previous.errorCategory != null ? previous.errorCategory : "",
                 lastUpdateCheckAt = previous != null && previous.lastUpdateCheckAt != null ? previous.lastUpdateCheckAt : "",
@@ -257,8 +257,7 @@ namespace TorneVik.NativeAgent
             if (!File.Exists(installPath)) return DefaultIntervalMinutes;
             try
             {
-                object root = Json.DeserializeObject(File.ReadAllText(installPath, Encoding.UTF8));
-                var dict = root as Dictionary<string, object>;
+                var dict = Json.DeserializeObject(File.ReadAllText(installPath, Encoding.UTF8)) as Dictionary<string, object>;
                 if (dict == null || !dict.ContainsKey("intervalMinutes")) return DefaultIntervalMinutes;
                 int parsed = Convert.ToInt32(dict["intervalMinutes"]);
                 // Values outside 1..1440, or that fail to convert, fall back to 5 minutes.
