@@ -336,14 +336,14 @@ namespace TorneVik.NativeAgent
                 return false;
             }
 
-            string statusPath = Path.Combine(_installDirectory, "data", "update-status.json");
-            var existing = ReadJsonObject(statusPath);
             // A check that timed out, did not start or left no fresh file is timed by
             // lastUpdateCheckAt, as the file still holds the older result.
             DateTime attempted;
             if (_state.updateState.StartsWith("check-", StringComparison.Ordinal)
                 && DateTime.TryParse(_state.lastUpdateCheckAt, null, DateTimeStyles.RoundtripKind, out attempted)
                 && attempted.ToUniversalTime().AddHours(FailedUpdateRetryHours) > DateTime.UtcNow) return false;
+            string statusPath = Path.Combine(_installDirectory, "data", "update-status.json");
+            var existing = ReadJsonObject(statusPath);
             // A recent result is reused: 24 hours after a successful check, 1 hour after a failed
             // one.
             if (!IsUpdateCheckDue(existing))
